@@ -29,7 +29,7 @@ namespace Succession
 			return c == ruler;
         }
 		//  =============================================================================
-		public float rebel_discontent = 30;
+		public Hereditary() { rebel_discontent = 30; }
 	}
 
 	//  =============================================================================
@@ -47,7 +47,7 @@ namespace Succession
 			return c == ruler;
 		}
 		//  =============================================================================
-		public float rebel_discontent = 30;
+		public Inheritance() { rebel_discontent = 30; }
 	}
 
 	//  =============================================================================
@@ -73,7 +73,7 @@ namespace Succession
             return true;
         }
 		//  =============================================================================
-		public float rebel_discontent = 40;
+		public Military() { rebel_discontent = 40; }
 	}
 
 	//  =============================================================================
@@ -107,7 +107,7 @@ namespace Succession
             return false;
         }
 		//  =============================================================================
-		public float rebel_discontent = 30;
+		public Oligarchical() { rebel_discontent = 30; }
 	}
 
 	//  =============================================================================
@@ -133,7 +133,7 @@ namespace Succession
             return c.Settlements.Count > 0;
         }
 		//  =============================================================================
-		public float rebel_discontent = 75;
+		public LandowningElective() { rebel_discontent = 75; }
 	}
 
 	//  =============================================================================
@@ -157,7 +157,7 @@ namespace Succession
             return true;
         }
 		//  =============================================================================
-		public float rebel_discontent = 50;
+		public SenateElective() { rebel_discontent = 50; }
 	}
 
     //  =============================================================================
@@ -219,7 +219,7 @@ namespace Succession
             return true;
         }
 		//  =============================================================================
-		public float rebel_discontent = 75;
+		public PlebianElective() { rebel_discontent = 75; }
 	}
 	//  =============================================================================
     //  =============================================================================

@@ -123,7 +123,7 @@ namespace Succession.Tests
         public void DiscontentClansRebelPastTheThreshold()
         {
             Campaign campaign = Host.Start();
-            Kingdom kingdom = Host.Kingdom("vlandia", "vlandia");
+            Kingdom kingdom = Host.Kingdom("banu", "aserai");   //  Hereditary: rebel_discontent 30
             Clan ruling = Host.Clan(kingdom, "ruling", 100), strong = Host.Clan(kingdom, "strong", 80), weak = Host.Clan(kingdom, "weak", 20);
             campaign.PlayerClan = Host.Clan(kingdom, "player", 10);
             void Election(int relation)
@@ -139,7 +139,7 @@ namespace Succession.Tests
             Assert.Null(InformationManager.OpenInquiry);
 
             Election(-20);
-            Kingdom rebels = Kingdom.All.Single(k => k.Name.ToString() == "Vlandia Rebels");
+            Kingdom rebels = Kingdom.All.Single(k => k.Name.ToString() == "Banu Rebels");
             Assert.Equal(strong, rebels.RulingClan);
             Assert.Equal(new[] { strong, weak }, rebels.Clans);
             Assert.True(rebels.IsAtWarWith(kingdom));
