@@ -237,7 +237,7 @@ namespace TaleWorlds.CampaignSystem.Actions
 {
     public static class KillCharacterAction
     {
-        public enum KillCharacterActionDetail { None, Murdered, DiedInLabor, DiedOfOldAge, DiedInBattle, Executed }
+        public enum KillCharacterActionDetail { None, Murdered, DiedOfOldAge, DiedInBattle, Executed }
 
         //  host side: fires BeforeHeroKilledEvent, then the hero is dead
         public static void ApplyByOldAge(Hero victim, bool showNotification = true)
