@@ -77,8 +77,8 @@ for (string line; (line = Console.ReadLine()) != null;)
         CampaignEvents.WeeklyTickEvent.Invoke();
         campaign.Hours += 24 * 7;
     }
-    else if (words[0] == "kill" && words.Length == 2 && Find(words[1]) != null)
-        KillCharacterAction.ApplyByOldAge(Find(words[1]));
+    else if (words[0] == "kill" && words.Length == 2 && Find(words[1]) is Hero victim)
+        KillCharacterAction.ApplyByOldAge(victim);
     else if (words[0] == "yes" || words[0] == "no")
         InformationManager.AnswerInquiry(words[0] == "yes");
     else if (consoleCommands.TryGetValue(words[0], out MethodInfo command))
