@@ -43,7 +43,7 @@ namespace Succession
             //  do some preliminary analysis of who is happy with the vote and who not, get their power
             foreach (Clan c in separatist_kingdom.Clans)
             {
-                if (c != separatist_kingdom.RulingClan && !c.IsUnderMercenaryService && !c.IsEliminated)
+                if (c != separatist_kingdom.RulingClan && c != Clan.PlayerClan && !c.IsUnderMercenaryService && !c.IsEliminated)
                 {
                     int opinion = c.GetRelationWithClan(separatist_kingdom.RulingClan);
                     if (opinion < 0)

@@ -128,10 +128,10 @@ namespace Succession
                 }
                 List<float> allClansSTR = __instance.Kingdom.Clans.Select(t => decision.Strength(t)).OrderByDescending( t => t).ToList();
                 int maxStats = 6;
-                float num = maxStats / (allClansSTR.First() - allClansSTR.Last());
+                float num = maxStats / (allClansSTR.First() == allClansSTR.Last() ? 1 : allClansSTR.First() - allClansSTR.Last());
                 float num2 = (float)(maxStats / 2.0 - (double)num * allClansSTR.First());
 
-                float STR = (float)Math.Sqrt(decision.Strength(outcomeKing.Clan));
+                float STR = (float)Math.Sqrt(Math.Abs(decision.Strength(outcomeKing.Clan)));
 
                 if (clan.GetRelationWithClan(outcomeKing.Clan) < 0)
                 {

@@ -17,6 +17,12 @@ namespace Succession.Tests
         static List<Clan> Candidates(Kingdom kingdom) =>
             new KingSelectionKingdomDecision(kingdom.RulingClan).DetermineInitialCandidates().Select(o => ((Hero)o.GetFieldValue("King")).Clan).ToList();
 
+        static float Merit(Clan voter, Clan candidate)
+        {
+            var decision = new KingSelectionKingdomDecision(voter.Kingdom.RulingClan);
+            return decision.CalculateMeritOfOutcomeForClan(voter, decision.DetermineInitialCandidates().Single(o => ((Hero)o.GetFieldValue("King")).Clan == candidate));
+        }
+
         [Fact]
         public void ElectionTakesTheThreeStrongestClansByLawAndTheModsMerits()
         {
@@ -32,6 +38,16 @@ namespace Succession.Tests
             kingdom.AddDecision(new KingSelectionKingdomDecision(kingdom.RulingClan), true);
             campaign.ResolveDecisions();
             Assert.Equal(strongest, kingdom.RulingClan);
+
+            //  the merits stay votes when all clans are equally strong, and for a clan of negative strength (Senate)
+            Kingdom equal = Host.Kingdom("equal", "khuzait"), senate = Host.Kingdom("empire");
+            Clan first = Host.Clan(equal, "first", 50), other = Host.Clan(equal, "other", 50);
+            Clan senator = Host.Clan(senate, "senator"), poor = Host.Clan(senate, "poor"), critic = Host.Clan(senate, "critic");
+            other.Leader.SetRelation(first.Leader, -10);
+            senator.Influence = 100;
+            senator.Leader.SetRelation(poor.Leader, 20);
+            critic.Leader.SetRelation(poor.Leader, -10);
+            Assert.Equal((8f, -3f, -3f), (Merit(first, first), Merit(other, first), Merit(critic, poor)));
         }
 
         [Fact]
@@ -130,6 +146,7 @@ namespace Succession.Tests
             {
                 strong.Leader.SetRelation(ruling.Leader, relation);
                 weak.Leader.SetRelation(ruling.Leader, relation);
+                campaign.PlayerClan.Leader.SetRelation(ruling.Leader, relation);
                 kingdom.AddDecision(new KingSelectionKingdomDecision(ruling), true);
                 campaign.ResolveDecisions();
             }
