@@ -12,7 +12,7 @@ using System.IO;
 namespace Succession
 {
     [HarmonyPatch(typeof(KingSelectionKingdomDecision), "DetermineInitialCandidates")]
-    class BonusXPPostFix
+    class InitialCandidatesFix
     {
         [HarmonyPrefix]
         public static bool PreFix(KingSelectionKingdomDecision __instance, ref IEnumerable<DecisionOutcome> __result)
