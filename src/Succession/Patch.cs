@@ -128,8 +128,8 @@ namespace Succession
                 }
                 List<float> allClansSTR = __instance.Kingdom.Clans.Select(t => decision.Strength(t)).OrderByDescending( t => t).ToList();
                 int maxStats = 6;
-                float num = maxStats / (allClansSTR.First() == allClansSTR.Last() ? 1 : allClansSTR.First() - allClansSTR.Last());
-                float num2 = (float)(maxStats / 2.0 - (double)num * allClansSTR.First());
+                float scale = maxStats / (allClansSTR.First() == allClansSTR.Last() ? 1 : allClansSTR.First() - allClansSTR.Last());
+                float offset = (float)(maxStats / 2.0 - (double)scale * allClansSTR.First());
 
                 float STR = (float)Math.Sqrt(Math.Abs(decision.Strength(outcomeKing.Clan)));
 
@@ -141,7 +141,7 @@ namespace Succession
                 {
                     STR *= -(MBRandom.RandomInt(-10, 0));
                 }
-                float merit = (decision.Strength(outcomeKing.Clan) + STR) * num + num2;
+                float merit = (decision.Strength(outcomeKing.Clan) + STR) * scale + offset;
 
                 
 
