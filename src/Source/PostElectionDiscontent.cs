@@ -90,7 +90,7 @@ namespace Succession
             {
                 Campaign.Current.KingdomManager.CreateKingdom(new TextObject(separatist_kingdom.Name + " Rebels"), new TextObject(separatist_kingdom.Name + " Rebels"), separatist_kingdom.Culture, annoyed_ruler, separatist_kingdom.ActivePolicies.ToList());
                 Debug.Print("Made new kingdom " + annoyed_ruler.Kingdom.Name + ", stringID = " + annoyed_ruler.Kingdom.StringId, 0, Debug.DebugColor.Red, 17592186044416UL);
-                string string_kingom = "";
+                string rebel_clan_names = "";
                 foreach (Clan c in rebels)
                 {
                     if (c != annoyed_ruler)
@@ -98,7 +98,7 @@ namespace Succession
                         ChangeKingdomAction.ApplyByLeaveWithRebellionAgainstKingdom(c, annoyed_ruler.Kingdom, true);
                         ChangeKingdomAction.ApplyByJoinToKingdom(c, annoyed_ruler.Kingdom, true);
                         Debug.Print(c.Name.ToString() + " joined kingdom " + annoyed_ruler.Kingdom.Name, 0, Debug.DebugColor.Red, 17592186044416UL);
-                        string_kingom = string_kingom + ", " + c.Name.ToString();
+                        rebel_clan_names = rebel_clan_names + ", " + c.Name.ToString();
                     }
                 }
                 if (Clan.PlayerClan.Kingdom != null && Clan.PlayerClan.Kingdom == separatist_kingdom && Clan.PlayerClan.Kingdom.RulingClan != Clan.PlayerClan)
@@ -106,7 +106,7 @@ namespace Succession
                     string time_of_day = "";
                     if (CampaignTime.Now.IsNightTime) { time_of_day = " in the dead of night"; }
                     else { time_of_day = ", sweating profusely under the sun,"; }
-                    InformationManager.ShowInquiry(new InquiryData("Rebels with a Cause", "A tired messenger reaches you" + time_of_day + " carrying a missive from " + annoyed_ruler.Leader.Name.ToString() + ". The clans " + annoyed_ruler.Name.ToString() + string_kingom + " have opted to leave the " + separatist_kingdom.Name.ToString() + " in rebellion after the last election. In their view, a wholly unqualified leader is taking the throne, and they would rather leave than live under their yoke.\nThey ask that you join them.", true, true, "Viva la revolucion!", separatist_kingdom.Ruler.Name.ToString() + " is the rightful ruler.", delegate ()
+                    InformationManager.ShowInquiry(new InquiryData("Rebels with a Cause", "A tired messenger reaches you" + time_of_day + " carrying a missive from " + annoyed_ruler.Leader.Name.ToString() + ". The clans " + annoyed_ruler.Name.ToString() + rebel_clan_names + " have opted to leave the " + separatist_kingdom.Name.ToString() + " in rebellion after the last election. In their view, a wholly unqualified leader is taking the throne, and they would rather leave than live under their yoke.\nThey ask that you join them.", true, true, "Viva la revolucion!", separatist_kingdom.Ruler.Name.ToString() + " is the rightful ruler.", delegate ()
                     {
                         ChangeKingdomAction.ApplyByLeaveWithRebellionAgainstKingdom(Clan.PlayerClan, annoyed_ruler.Kingdom, true);
                         ChangeKingdomAction.ApplyByJoinToKingdom(Clan.PlayerClan, annoyed_ruler.Kingdom, true);
