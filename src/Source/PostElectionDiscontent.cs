@@ -25,7 +25,7 @@ namespace Succession
             {
                 rebel_discontent = SuccessionDefines.successions_culture[decision.Kingdom.Culture.StringId].rebel_discontent;
             }
-            if (!(decision.GetType() == typeof(KingSelectionKingdomDecision)))
+            if (decision.GetType() != typeof(KingSelectionKingdomDecision))
             {
                 return;
             }
@@ -37,8 +37,6 @@ namespace Succession
             Clan annoyed_ruler = null;
 
             Kingdom separatist_kingdom = decision.Kingdom;
-            Clan current_ruler = separatist_kingdom.RulingClan;
-            Hero current_king = separatist_kingdom.RulingClan.Leader;
             
             //  do some preliminary analysis of who is happy with the vote and who not, get their power
             foreach (Clan c in separatist_kingdom.Clans)

@@ -287,7 +287,7 @@ namespace Succession
 
             Kingdom kingdom = (from k in Kingdom.All
                                where k.StringId == strings[0]
-                               select k).FirstOrDefault<Kingdom>();
+                               select k).FirstOrDefault();
             if (kingdom == null)
             {
                 return "Invalid kingdom stringID";
