@@ -12,7 +12,7 @@ using Xunit;
 namespace Succession.Tests
 {
     [Collection("Host")]
-    public class JobTests
+    public class CampaignTests
     {
         static List<Clan> Candidates(Kingdom kingdom) =>
             new KingSelectionKingdomDecision(kingdom.RulingClan).DetermineInitialCandidates().Select(o => ((Hero)o.GetFieldValue("King")).Clan).ToList();
