@@ -91,18 +91,18 @@ namespace Succession
         {
             try
             {
-                SuccessionType decision;
+                SuccessionType succ;
                 float output = 0f;
 
                 if (SuccessionDefines.successions.ContainsKey(__instance.Kingdom.StringId))
                 {
 
-                    decision = SuccessionDefines.successions[__instance.Kingdom.StringId];
+                    succ = SuccessionDefines.successions[__instance.Kingdom.StringId];
                 }
                 else if (SuccessionDefines.successions_culture.ContainsKey(__instance.Kingdom.Culture.StringId))
                 {
 
-                    decision = SuccessionDefines.successions_culture[__instance.Kingdom.Culture.StringId];
+                    succ = SuccessionDefines.successions_culture[__instance.Kingdom.Culture.StringId];
                 }
                 else
                 {
@@ -126,12 +126,12 @@ namespace Succession
                         output += 1f;
                     }
                 }
-                List<float> allClansSTR = __instance.Kingdom.Clans.Select(t => decision.Strength(t)).OrderByDescending( t => t).ToList();
+                List<float> allClansSTR = __instance.Kingdom.Clans.Select(t => succ.Strength(t)).OrderByDescending( t => t).ToList();
                 int maxStats = 6;
                 float scale = maxStats / (allClansSTR.First() == allClansSTR.Last() ? 1 : allClansSTR.First() - allClansSTR.Last());
                 float offset = (float)(maxStats / 2.0 - (double)scale * allClansSTR.First());
 
-                float STR = (float)Math.Sqrt(Math.Abs(decision.Strength(outcomeKing.Clan)));
+                float STR = (float)Math.Sqrt(Math.Abs(succ.Strength(outcomeKing.Clan)));
 
                 if (clan.GetRelationWithClan(outcomeKing.Clan) < 0)
                 {
@@ -141,7 +141,7 @@ namespace Succession
                 {
                     STR *= -(MBRandom.RandomInt(-10, 0));
                 }
-                float merit = (decision.Strength(outcomeKing.Clan) + STR) * scale + offset;
+                float merit = (succ.Strength(outcomeKing.Clan) + STR) * scale + offset;
 
                 
 
